@@ -140,8 +140,9 @@ namespace PingLimiter
 
                 foreach (EFClient client in clients)
                 {
-                    // Clients at Trusted level or above are never warned or removed here.
-                    if (client.Level < Data.Models.Client.EFClient.Permission.Trusted)
+                    // With ExcludePrivileged on, clients at Trusted level or above are never warned or
+                    // removed here.
+                    if (!Config.ExcludePrivileged || client.Level < Data.Models.Client.EFClient.Permission.Trusted)
                     {
                         HandleHighPingClient(client);
                     }
