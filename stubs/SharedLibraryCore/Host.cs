@@ -19,9 +19,9 @@ namespace SharedLibraryCore
 
     public class ConsoleLogger : ILogger
     {
-        public void WriteVerbose(string message) => Console.WriteLine($"[VERBOSE] {message}");
+        public void WriteVerbose(string message) => Console.WriteLine($"{DateTime.Now:T} [VERBOSE] {message}");
 
-        public void WriteInfo(string message) => Console.WriteLine($"[INFO] {message}");
+        public void WriteInfo(string message) => Console.WriteLine($"{DateTime.Now:T} [INFO] {message}");
     }
 
     public class ConfigurationHandlerFactory : IConfigurationHandlerFactory
