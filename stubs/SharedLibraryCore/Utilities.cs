@@ -20,7 +20,7 @@ namespace SharedLibraryCore
         public static bool PromptBool(string question, string description, bool defaultValue)
         {
             string answer = Prompt(question, description, "y/n", defaultValue ? "y" : "n");
-            return string.IsNullOrWhiteSpace(answer) ? defaultValue : answer.Trim().ToLower() == "y";
+            return string.IsNullOrWhiteSpace(answer) ? defaultValue : answer.Trim().ToLower().StartsWith("y");
         }
 
         public static string PromptString(string question, string description, string defaultValue)
