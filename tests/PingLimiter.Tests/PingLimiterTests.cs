@@ -15,11 +15,14 @@ namespace PingLimiter.Tests
         private readonly StringWriter _output = new StringWriter();
         private readonly Server _server = new Server { EndPoint = 1, Logger = new ConsoleLogger() };
 
-        public PingLimiterTests() => Console.SetOut(_output);
+        public PingLimiterTests()
+        {
+            Console.SetOut(_output);
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+        }
 
         private static IPlugin Load(Settings settings, params Server[] managed)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
             if (settings != null)
                 File.WriteAllText(SettingsFile, JsonSerializer.Serialize(settings));
             IPlugin plugin = new PingLimiter(new ConfigurationHandlerFactory());
