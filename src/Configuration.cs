@@ -206,6 +206,10 @@ namespace PingLimiter
             return Task.CompletedTask;
         }
 
-        Task IPlugin.OnUnloadAsync() => Task.CompletedTask;
+        Task IPlugin.OnUnloadAsync()
+        {
+            _timer.Dispose();
+            return Task.CompletedTask;
+        }
     }
 }
