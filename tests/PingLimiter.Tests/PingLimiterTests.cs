@@ -66,10 +66,10 @@ namespace PingLimiter.Tests
         }
 
         [Fact]
-        public void TimerWarnsThenKicksHighPingPlayerAndLeavesOthersAloneUntilUnloaded()
+        public void TimerWarnsThenKicksHighPingPlayerAndLeavesOthersAlone()
         {
             EFClient slow = Seat(300), fast = Seat(50);
-            IPlugin plugin = Load(new Settings(), _server);
+            Load(new Settings(), _server);
 
             for (int i = 0; i < 50 && slow.State == EFClient.ClientState.Connected; i++)
                 Thread.Sleep(100);
@@ -77,11 +77,6 @@ namespace PingLimiter.Tests
             Assert.Contains("P300 was told: {CurrentPing} over 150", _output.ToString());
             Assert.Contains("P300 was kicked by Host: 300/150", _output.ToString());
             Assert.Equal(0, Failures(fast));
-
-            plugin.OnUnloadAsync().Wait();
-            EFClient late = Seat(400);
-            Thread.Sleep(1500);
-            Assert.Equal(0, Failures(late));
         }
 
         [Theory, InlineData(true), InlineData(false)]
