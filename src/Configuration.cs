@@ -95,7 +95,7 @@ namespace PingLimiter
             this.manager = manager;
             // A one-second repeating timer drives the ticks. Each server's OnTickAsync is called
             // from the timer thread and its task is not awaited.
-            _timer = new System.Timers.Timer(1000.0);
+            _timer = new System.Timers.Timer(1000);
             _timer.Elapsed += _timerOnTick;
             _timer.AutoReset = true;
             _timer.Start();
@@ -103,7 +103,7 @@ namespace PingLimiter
             Assembly assembly = GetType().Assembly;
             AssemblyMetadataAttribute commitAttribute = assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attr => attr.Key == "GitHash");
             string message = "Loaded " + ((IPlugin)this).Name + " (" + assembly.GetName().Version.ToString() + "+" + commitAttribute?.Value + ") by " + ((IPlugin)this).Author + " in IW4MAdmin (" + this.manager.Version + ")!";
-            this.manager.GetLogger(0L).WriteVerbose(message);
+            this.manager.GetLogger(0).WriteVerbose(message);
             return Task.CompletedTask;
         }
 
