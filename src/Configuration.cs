@@ -26,8 +26,7 @@ namespace PingLimiter
             MaxPing = Utilities.PromptInt("What should be the maximum allowed ping?", null, 0, 350, 150);
             ExcludePrivileged = Utilities.PromptBool("Should Privileged be excluded from the check?", null, true);
             SecondsBetweenChecks = Utilities.PromptInt("How many seconds should there be between each check?", null, 10, 30, 20);
-            // Total tolerated time is SecondsBetweenChecks times ChecksNeeded, e.g. 20 s × 6 = 120
-            // s.
+            // Total tolerated time is SecondsBetweenChecks times ChecksNeeded, e.g. 20 s × 6 = 120 s.
             ChecksNeeded = Utilities.PromptInt("How often is a player allowed to fail the ping check before he gets kicked?", "The seconds between each check multiplied by this will be the total amount of time a player is allowed to have a high ping before he gets kicked.", 1, 18, 6);
             GracePeriod = Utilities.PromptInt("How long must a Player be connected before we check his ping?", null, 0, 30, 15);
             Warning = Utilities.PromptString("What message should be shown as a warning to a player with high ping?", null, "Your Ping is too high! (Max. {MaxPing})");
@@ -183,14 +182,13 @@ namespace PingLimiter
                     // server's IW4MAdmin client.
                     player.TempBan(message, new TimeSpan(0, 3, 0), Utilities.IW4MAdminClient(player.CurrentServer));
                 }
-
                 else
                 {
                     player.CurrentServer.Logger.WriteInfo($"Kicking player {player.Name}({player}) now for his high ping of {player.Ping}!");
                     player.Kick(message, Utilities.IW4MAdminClient(player.CurrentServer));
                 }
             }
-             else
+            else
             {
                 failedChecks++;
 
